@@ -31,7 +31,7 @@ namespace M2Mqtt
         /// </summary>
         public static void Error(string className,string info)
         {
-            WriteLog(className, "ERROE", info);
+            WriteLog(className, "ERROR", info);
         }
 
         /// <summary>

@@ -47,9 +47,10 @@ namespace uPLibrary.Networking.M2Mqtt
                 //password 设置为 token
                 try
                 {
-                    // A failed connect is only printed, so callers cannot tell success from
-                    // failure; the 60 is the keep-alive period in seconds.
+                    // A failed connect is only printed, and MqttConfig.IsMqttConnectedAndRunning
+                    // tells success from failure; the 60 is the keep-alive period in seconds.
                     client.Connect(init.clientId, userName, passWord, CleanSession, 60);
+                    MqttConfig.IsMqttConnectedAndRunning = true;
                 }
                 catch (Exception e)
                 {
@@ -58,7 +59,7 @@ namespace uPLibrary.Networking.M2Mqtt
 
                 // Registers the reconnect action once per instance in a static map, so later
                 // connects leave the first one in place and each connection is kept alive by that
-                // map.
+                // map until Dispose removes it.
                 if (!ReConns.ContainsKey(this))
                 {
                     ReConns.Add(this, new Action<string>((gg) => { Connect(gg, false); }));
@@ -87,25 +88,26 @@ namespace uPLibrary.Networking.M2Mqtt
             {
                 return;
             }
-            // Every topic gets QoS 0.
-            byte[] byteArray = new byte[subArray.Length];
+            // Every new topic gets QoS 0; a topic that is already known is passed over.
+            List<string> newTopics = new List<string>();
             for (int i = 0; i < subArray.Length; i++)
             {
-                byteArray[i] = 0;
-                // A topic that is already known stops the whole call before anything is sent, yet
-                // topics earlier in the array have been added to the list without being
-                // subscribed.
                 if (topics.Contains(subArray[i]))
                 {
-                    return;
+                    continue;
                 }
                 else
                 {
                     topics.Add(subArray[i]);
+                    newTopics.Add(subArray[i]);
                 }
                
             }
-            client.Subscribe(subArray, byteArray);
+            if (newTopics.Count == 0)
+            {
+                return;
+            }
+            client.Subscribe(newTopics.ToArray(), new byte[newTopics.Count]);
         }
 
         public void UnSubscribe()
@@ -131,10 +133,15 @@ namespace uPLibrary.Networking.M2Mqtt
         
         void client_connectLose(object sender, EventArgs e)
         {
+            MqttConfig.IsMqttConnectedAndRunning = false;
+            // A disposed instance has no entry and stays closed.
+            if (!ReConns.ContainsKey(this))
+            {
+                return;
+            }
             Console.WriteLine("Connect Lost,Try Reconnect");
             // Runs on the library's close event: reconnects with the last stored password and a
-            // non-clean session, then subscribes again to every recorded topic at QoS 0. Throws if
-            // this instance never ran Connect, because the indexer finds no entry.
+            // non-clean session, then subscribes again to every recorded topic at QoS 0.
             ReConns[this]?.Invoke(_password);
             if (topics.Count ==0)
             {
@@ -150,7 +157,9 @@ namespace uPLibrary.Networking.M2Mqtt
 
         public void Dispose()
         {
+            ReConns.Remove(this);
             client.Disconnect();
+            MqttConfig.IsMqttConnectedAndRunning = false;
         }
     }
 
