@@ -17,6 +17,8 @@ namespace uPLibrary.Networking.M2Mqtt
         private readonly string brokerHostName;
         private readonly IMqttClient client = new MqttClientFactory().CreateMqttClient();
 
+        public bool IsConnected => client.IsConnected;
+
         public event EventHandler<MqttMsgPublishEventArgs> MqttMsgPublishReceived;
 
         // Raised on its own task, so a handler may connect and subscribe again on this client.

@@ -113,15 +113,26 @@ public class MqttConnTests : IDisposable
         server.DisconnectClientAsync("client", MQTTnet.Protocol.MqttDisconnectReasonCode.ServerShuttingDown).Wait();
         Assert.Equal("client Token|key|instance token1 60", Take(logins));
         AssertReceivesAgain();
+        // A drop while the broker stays down: the failed reconnect is only printed, nothing escapes.
+        Exception escaped = null;
+        EventHandler<UnobservedTaskExceptionEventArgs> onEscape = (sender, e) => escaped = e.Exception;
+        TaskScheduler.UnobservedTaskException += onEscape;
+        server.StopAsync().Wait();
+        Thread.Sleep(1000);
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        TaskScheduler.UnobservedTaskException -= onEscape;
+        Assert.Null(escaped);
     }
 
     [Fact]
     public void DisposeKeepsTheConnectionClosed()
     {
         MqttConn conn = Connect("a/b");
+        Take(logins);
         conn.Dispose();
         Assert.False(MqttConfig.IsMqttConnectedAndRunning);
-        Thread.Sleep(500);
+        Assert.Null(Take(logins, 1000));
         Assert.Empty(server.GetClientsAsync().Result);
         Publish("a/b", "off");
         Assert.Null(Take(received, 500));

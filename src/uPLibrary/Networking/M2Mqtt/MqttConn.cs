@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using uPLibrary.Networking.M2Mqtt;
 using uPLibrary.Networking.M2Mqtt.Messages;
 
@@ -62,7 +63,7 @@ namespace uPLibrary.Networking.M2Mqtt
                 // map until Dispose removes it.
                 if (!ReConns.ContainsKey(this))
                 {
-                    ReConns.Add(this, new Action<string>((gg) => { Connect(gg, false); }));
+                    ReConns.TryAdd(this, new Action<string>((gg) => { Connect(gg, false); }));
                 }
 
             }
@@ -79,8 +80,8 @@ namespace uPLibrary.Networking.M2Mqtt
             client.Disconnect();
 
         }
-        private static Dictionary<MqttConn, Action<string>> ReConns
-            = new Dictionary<MqttConn, Action<string>>();
+        private static ConcurrentDictionary<MqttConn, Action<string>> ReConns
+            = new ConcurrentDictionary<MqttConn, Action<string>>();
 
         public void Subscribe(params string[] subArray)
         {
@@ -141,9 +142,10 @@ namespace uPLibrary.Networking.M2Mqtt
             }
             Console.WriteLine("Connect Lost,Try Reconnect");
             // Runs on the library's close event: reconnects with the last stored password and a
-            // non-clean session, then subscribes again to every recorded topic at QoS 0.
+            // non-clean session, then, if that connect succeeded, subscribes again to every
+            // recorded topic at QoS 0.
             ReConns[this]?.Invoke(_password);
-            if (topics.Count ==0)
+            if (topics.Count ==0 || !client.IsConnected)
             {
                 return;
             }
@@ -157,7 +159,7 @@ namespace uPLibrary.Networking.M2Mqtt
 
         public void Dispose()
         {
-            ReConns.Remove(this);
+            ReConns.TryRemove(this, out _);
             client.Disconnect();
             MqttConfig.IsMqttConnectedAndRunning = false;
         }
