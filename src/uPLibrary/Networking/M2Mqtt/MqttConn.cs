@@ -62,7 +62,7 @@ namespace uPLibrary.Networking.M2Mqtt
                 // map until Dispose removes it.
                 if (!ReConns.ContainsKey(this))
                 {
-                    ReConns.TryAdd(this, new Action<string>((gg) => { Connect(gg, false); }));
+                    ReConns.TryAdd(this, password => Connect(password, false));
                 }
 
             }
